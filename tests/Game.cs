@@ -12,12 +12,12 @@ namespace PayloadSpeedPack.Tests
         // Loaded as BepInEx does, by the example; what it logged then.
         public static readonly string LoadLog = Capture(Program.LoadPlugin);
 
-        // A new match, one frame in.
+        // A new match, one frame in, once the last match's cover brain has stopped.
         public static void NewMatch()
         {
             Assert.NotNull(LoadLog);
             Program.NewMatch();
-            Program.Frame();
+            do Program.Frame(); while (CoverHost.Running);
         }
 
         // What is written to the console (the plugin's log) while the action runs.
