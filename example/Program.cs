@@ -132,9 +132,12 @@ public static class Program
         Actor loner = Soldier("Loner", 1, new Vector3(0, 0, 60), squad: false);
         for (int i = 0; i < 5; i++) Soldier("Blue " + i, 1, new Vector3(i * 3, 0, 80));
         Object.Destroy(Soldier("Ghost", 1, new Vector3(0, 0, 90)).gameObject);
+        Script("Scoreboard", "Scoreboard", "local S = { score = 0 }\nfunction S:Update() for i = 1, 100 do self.score = self.score + i end end\nreturn S");
         Run(2);
         Console.WriteLine("Tom's tank is at " + tank.seat.vehicle.body.position + ", Cat's car at " + car.seat.vehicle.body.position
             + ", Hal's vehicle at " + other.seat.vehicle.body.position + "; Pia's plane input " + pilot.controller.airplaneInput);
+        Console.WriteLine("Sight checks a frame: " + HarmonyLib.Traverse.Create(ActorManager.instance).Field("interactionUpdatesPerFrame").GetValue<int>()
+            + " (the game's own pace: 2, for 49 pairs)");
         Console.WriteLine("Loner targets " + (loner.controller.target != null ? loner.controller.target.name : "nobody")
             + ", and its squad is " + (loner.controller.squad == null ? "null" : "set") + " again.");
 

@@ -52,7 +52,9 @@ public class AiActorController : MonoBehaviour
     public float speedMultiplier = 1f;
     public bool holdFire, crouch;
     public Vector4 airplaneInput;
+#pragma warning disable CS0649
     private Vector2 carInput;                 // set by the car/tank driving code
+#pragma warning restore CS0649
     private bool ordered;
     private Vector3 orderedPoint;
 
