@@ -124,6 +124,7 @@ namespace PayloadSpeedPack.Tests
         [Fact]
         public void ConfigOff_LeavesTheGamesOwnCode()
         {
+            Game.NewMatch();
             Plugin.FixVehicleDriving.Value = Plugin.FixSquadless.Value = Plugin.GuardSightLoop.Value = Plugin.TimedEyesight.Value = false;
             try
             {

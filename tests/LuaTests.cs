@@ -77,6 +77,7 @@ namespace PayloadSpeedPack.Tests
         [Fact]
         public void ChecksInPluginOff_TheTableHasOnlyTheVersion()
         {
+            Game.NewMatch();
             Plugin.TankChecksInPlugin.Value = false;
             try
             {
