@@ -89,7 +89,12 @@ namespace UnityEngine
 
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask)
         {
-            RaycastHit[] all = RaycastAll(ray, maxDistance, layerMask);
+            return Fill(RaycastAll(ray, maxDistance, layerMask), results);
+        }
+
+        // As many as the buffer holds; how many.
+        static int Fill<T>(T[] all, T[] results)
+        {
             int n = Math.Min(all.Length, results.Length);
             Array.Copy(all, results, n);
             return n;
@@ -139,10 +144,7 @@ namespace UnityEngine
 
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int layerMask)
         {
-            Collider[] all = OverlapBox(center, halfExtents, orientation, layerMask);
-            int n = Math.Min(all.Length, results.Length);
-            Array.Copy(all, results, n);
-            return n;
+            return Fill(OverlapBox(center, halfExtents, orientation, layerMask), results);
         }
 
         static Vector3[] Axes(Quaternion q)
