@@ -73,9 +73,9 @@ namespace PayloadSpeedPack
                 {
                     brain.Apply(tag);
                 }
-                if (name.StartsWith("CoverHandoff|", StringComparison.Ordinal))
+                if (name.StartsWith(HandoffTag.OFFER, StringComparison.Ordinal))
                 {
-                    name = "CoverTaken|" + name.Substring("CoverHandoff|".Length);
+                    name = HandoffTag.TAKEN + name.Substring(HandoffTag.OFFER.Length);
                     sb.gameObject.name = name;
                 }
                 lastName = name;
