@@ -366,7 +366,7 @@ namespace PayloadSpeedPack
             if (inARow >= 3) { ___interactionIteratorTeam0 = 0; ___interactionIteratorTeam1 = 0; inARow = 0; }
             else
             {
-                ___interactionIteratorTeam1 = ___interactionIteratorTeam1 + 1;
+                ___interactionIteratorTeam1++;
             }
             if (Time.unscaledTime >= nextLog)
             {
