@@ -157,21 +157,21 @@ internal static class TankChecks
         double rx = c, rz = -sn;        // and the right
 
         // five downward rays: the centre, and 0.8 of the way out to the front, back and each side
-        double yc, yf, yr, yl, yb;
+        double yc, yf, yb, yl, yr;
         if (!GroundAt(ox, oz, fx, fz, rx, rz,  0,      0,      top, hasCart, cartX, cartY, cartZ, cartYaw, out yc)
          || !GroundAt(ox, oz, fx, fz, rx, rz,  0,      hz*0.8, top, hasCart, cartX, cartY, cartZ, cartYaw, out yf)
-         || !GroundAt(ox, oz, fx, fz, rx, rz,  0,     -hz*0.8, top, hasCart, cartX, cartY, cartZ, cartYaw, out yr)
+         || !GroundAt(ox, oz, fx, fz, rx, rz,  0,     -hz*0.8, top, hasCart, cartX, cartY, cartZ, cartYaw, out yb)
          || !GroundAt(ox, oz, fx, fz, rx, rz, -hx*0.8, 0,      top, hasCart, cartX, cartY, cartZ, cartYaw, out yl)
-         || !GroundAt(ox, oz, fx, fz, rx, rz,  hx*0.8, 0,      top, hasCart, cartX, cartY, cartZ, cartYaw, out yb))
+         || !GroundAt(ox, oz, fx, fz, rx, rz,  hx*0.8, 0,      top, hasCart, cartX, cartY, cartZ, cartYaw, out yr))
             return DynValue.NewNumber(1);
-        if (Math.Abs(yf - yr) > Math.Tan(smax * Math.PI / 180.0) * hz * 2 * 0.8
-         || Math.Abs(yl - yb) > Math.Tan(smax * Math.PI / 180.0) * hx * 2 * 0.8 + 0.3)
+        if (Math.Abs(yf - yb) > Math.Tan(smax * Math.PI / 180.0) * hz * 2 * 0.8
+         || Math.Abs(yl - yr) > Math.Tan(smax * Math.PI / 180.0) * hx * 2 * 0.8 + 0.3)
             return DynValue.NewNumber(2);  // too steep
-        double terrainY = (yf + yr + yl + yb) / 4.0;
+        double terrainY = (yf + yb + yl + yr) / 4.0;
         if (Math.Abs(yc - terrainY) > tolerance) return DynValue.NewNumber(3);
 
-        double pitch = -Math.Atan((yf - yr) / (hz * 1.6)) * 180.0 / Math.PI;
-        double roll  =  Math.Atan((yb - yl) / (hx * 1.6)) * 180.0 / Math.PI;
+        double pitch = -Math.Atan((yf - yb) / (hz * 1.6)) * 180.0 / Math.PI;
+        double roll  =  Math.Atan((yr - yl) / (hx * 1.6)) * 180.0 / Math.PI;
         double height = boxTop - lift;
         Vector3 center = new Vector3((float)ox, (float)(terrainY + lift + height / 2.0), (float)oz);
         Vector3 half = new Vector3((float)(hx + 0.1), (float)(height / 2.0), (float)(hz + 0.15));
